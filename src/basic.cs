@@ -91,13 +91,13 @@ using System.Drawing;
         #endregion
         #region long轉換為7byte日期
         /// <summary>
-        /// Splits the low bits in widths 4,5,5,6,6, which is not the reverse of the Data2Long
-        /// layout (that is 6,6,5,5,4), so the bytes do not line up with Long2Date's fields. Byte 6
+        /// Splits the low bits in widths 6,6,5,5,4, the reverse of the Data2Long layout as in
+        /// Long2Date: bytes 0..5 are second, minute, hour, day, month and year%100. Byte 6
         /// is always zero.
         /// </summary>
         public static byte[] DateByte(long d)
         {
-            int[] bits = new int[] { 4, 5, 5, 6, 6 };
+            int[] bits = new int[] { 6, 6, 5, 5, 4 };
             byte[] str = new byte[7];
             double bb;
             int cc;
@@ -233,6 +233,19 @@ using System.Drawing;
         #region ListView轉換為DataTable
         public static bool Listview2Datatable(ListView lv, DataTable dt, ref string msg)
         {
+            for (int i = 0; i < lv.Columns.Count; i++)
+            {
+                if (!dt.Columns.Contains(lv.Columns[i].Text)) dt.Columns.Add(lv.Columns[i].Text);
+            }
+            for (int j = 0; j < lv.Items.Count; j++)
+            {
+                DataRow dr = dt.NewRow();
+                for (int i = 0; i < lv.Items[j].SubItems.Count && i < lv.Columns.Count; i++)
+                {
+                    dr[lv.Columns[i].Text] = lv.Items[j].SubItems[i].Text;
+                }
+                dt.Rows.Add(dr);
+            }
             return true;
         }
         #endregion
@@ -423,17 +436,11 @@ using System.Drawing;
                 // never breaks the caller.
                 string LogFile = Environment.GetEnvironmentVariable("TEMP") + "\\debug.txt";
                 FileStream fs = File.Open(LogFile, FileMode.Append, FileAccess.Write);
-                // Each call writes the same line five times.
-                for (int i = 0; i < 5; i++)
+                if (fs.CanWrite)
                 {
-                    if (fs.CanWrite)
-                    {
-                        //將取得的字串寫入檔案。
-                        byte[] buffer = System.Text.Encoding.UTF8.GetBytes(DateTime.Now.ToString("u") + "\t" + msg + "\t" + val + "\r\n");
-                        fs.Write(buffer, 0, buffer.Length);
-
-                    }
-
+                    //將取得的字串寫入檔案。
+                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(DateTime.Now.ToString("u") + "\t" + msg + "\t" + val + "\r\n");
+                    fs.Write(buffer, 0, buffer.Length);
 
                 }
 
