@@ -26,14 +26,10 @@ namespace 数据采集中心V5
 
         public Int64 Txcnt, Rxcnt;
 
-        /// <summary>
-        /// The setter discards the value, so "isconn = false" in the read methods has no effect;
-        /// only writes to _isconn change the state.
-        /// </summary>
         public bool isconn
         {
             get { return _isconn; }
-            set { }
+            set { _isconn = value; }
         }
         public int _delay = 0;
         public int m_power = 100;
@@ -147,7 +143,8 @@ namespace 数据采集中心V5
                 // separator.
                 name = name.Replace("，", ",");
                 arr = Encoding.Default.GetBytes(name);
-                // An odd final byte is dropped because the loop stops at arr.Length/2.
+                // A zero byte is appended so that an odd final byte keeps its register.
+                Array.Resize(ref arr, arr.Length + 1);
                 for (int i = 0; i < arr.Length / 2; i++)
                 {
                     if ((arr.Length + 1) / 2 <= i) break;
@@ -167,6 +164,7 @@ namespace 数据采集中心V5
                 Int64[] data = new Int64[name.Length];
                 Write1V(m_zhan, 0x1010, name.Length, ref msg);
                 arr = Encoding.Default.GetBytes(name);
+                Array.Resize(ref arr, arr.Length + 1);
                 for (int i = 0; i < arr.Length / 2; i++)
                 {
                     if ((arr.Length + 1) / 2 <= i) break;
@@ -283,9 +281,7 @@ namespace 数据采集中心V5
                 m_pName = m_pName.Replace(Encoding.Default.GetString(byt), "");
 
                 s = new Int64[2];
-                // VER4 also reads the ID from 0x2013, although WriteSN writes the VER4 ID to
-                // 0x100E.
-                if (Read2V(m_zhan, 0x2013, 2, ref s, ref msg) == false)
+                if (Read2V(m_zhan, 0x100E, 2, ref s, ref msg) == false)
                 {
                     isconn = false;
                     return false;

@@ -39,6 +39,7 @@ namespace 数据采集中心V5
                     return;
                 }
                 th = new Thread(new ThreadStart(comth));
+                th.IsBackground = true;
                 th.Start();
                
                 comboBox1.Enabled = false;
