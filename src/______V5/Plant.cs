@@ -67,17 +67,17 @@ namespace 数据采集中心V5
         public PVER m_ver = PVER.VER3;
 
         /// <summary>
-        /// Converts a wind direction in tenths of a degree to one of 16 compass names. Each sector
-        /// is 22.5°, which is 225 in tenths. For example, 900 gives 900/225 = 4, which is east. The
-        /// %16 folds 3600 back to north, so the 17th array entry is never used.
+        /// Converts a wind direction in tenths of a degree to the nearest of 16 compass names. Each
+        /// sector is 22.5°, which is 225 in tenths. For example, 900 gives 900/225 = 4, which is
+        /// east; 200 rounds up to 1, and 3500 rounds up to the 17th entry, north again.
         /// </summary>
         private bool FX(ulong num, ref String str, ref String msg)
         {
             String[] fx = { "北风", "东北偏北", "东北风", "东北偏东", "东风", "东南偏东", "东南风", "东南偏南", "南风", 
                               "西南偏南", "西南风", "西南偏西", "西风", "西北偏西", "西北风", "西北偏北", "北风"};
-            // t is computed but never used; only the sector index matters.
             ulong t = num % 225;		/* 先转为中心角为 22 度的数据 */
             ulong idata = (num / 225) % 16;
+            if (t > 112) idata++;
             str = basic.L(my.Language, fx[idata]);
             return true;
         }
@@ -417,11 +417,11 @@ namespace 数据采集中心V5
 
         private int int2bcd(int i)
         {
-            return i;
+            return i / 10 * 16 + i % 10;
         }
         /// <summary>
-        /// The dt argument is ignored; the logger is always set to the PC's current time. Six
-        /// registers are written, seconds first, with the year as an offset from 2000.
+        /// Sets the logger's clock to dt. Six registers are written, seconds first, with the year
+        /// as an offset from 2000.
         /// </summary>
         public bool SetTime(DateTime dt, ref string msg)
         {
@@ -429,12 +429,12 @@ namespace 数据采集中心V5
             if (m_ver == PVER.VER3)
             {
                 buff = new Int64[7];
-                buff[0] = DateTime.Now.Second;
-                buff[1] = DateTime.Now.Minute;
-                buff[2] = DateTime.Now.Hour;
-                buff[3] = DateTime.Now.Day;
-                buff[4] = DateTime.Now.Month;
-                buff[5] = DateTime.Now.Year - 2000;
+                buff[0] = dt.Second;
+                buff[1] = dt.Minute;
+                buff[2] = dt.Hour;
+                buff[3] = dt.Day;
+                buff[4] = dt.Month;
+                buff[5] = dt.Year - 2000;
                 _isconn = Write2V(m_zhan, 0x0000, buff, buff.Length - 1, ref msg);
                 // This returns the isconn getter, which reads _isconn as just set by the write.
                 return isconn;
@@ -442,14 +442,13 @@ namespace 数据采集中心V5
             else if (m_ver == PVER.VER4)
             {
                 buff = new Int64[7];
-                // int2bcd returns its input unchanged, so VER4 receives plain binary values, while
-                // GetTime decodes VER4 values as BCD.
-                buff[0] = int2bcd(DateTime.Now.Second);
-                buff[1] = int2bcd(DateTime.Now.Minute);
-                buff[2] = int2bcd(DateTime.Now.Hour);
-                buff[3] = int2bcd(DateTime.Now.Day);
-                buff[4] = int2bcd(DateTime.Now.Month);
-                buff[5] = int2bcd(DateTime.Now.Year - 2000);
+                // VER4 clock registers are BCD, as GetTime decodes them.
+                buff[0] = int2bcd(dt.Second);
+                buff[1] = int2bcd(dt.Minute);
+                buff[2] = int2bcd(dt.Hour);
+                buff[3] = int2bcd(dt.Day);
+                buff[4] = int2bcd(dt.Month);
+                buff[5] = int2bcd(dt.Year - 2000);
                 _isconn = Write2V(m_zhan, 0x0000, buff, buff.Length - 1, ref msg);
                 return isconn;
             }
@@ -618,9 +617,8 @@ namespace 数据采集中心V5
                 {
                     return false;
                 }
-                // The high word is scaled by 65535, not 65536. For example, {1, 0} yields 65535
-                // bytes rather than 65536, so large counts come out slightly low.
-                ret = (cnt[0] * 65535 + cnt[1]) / (m_DataLen + 2) / 2;
+                // The byte count is 32 bits, high word first.
+                ret = (cnt[0] * 0x10000 + cnt[1]) / (m_DataLen + 2) / 2;
                 return true;
             }
             else if (m_ver == PVER.VER4)
@@ -630,7 +628,7 @@ namespace 数据采集中心V5
                 {
                     return false;
                 }
-                ret = (cnt[0] * 65535 + cnt[1]) / (m_DataLen + 6) / 2;
+                ret = (cnt[0] * 0x10000 + cnt[1]) / (m_DataLen + 6) / 2;
                 return true;
             }
             else
@@ -853,8 +851,7 @@ namespace 数据采集中心V5
             }
             else if (m_ver == PVER.VER4)
             {
-                // Each phone slot is 6 registers (12 ASCII bytes) starting at 0x4000. SetPhone
-                // writes from slot + 1, so read and write offsets differ by one register.
+                // Each phone slot is 6 registers (12 ASCII bytes) starting at 0x4000.
                 if (Read2V(m_zhan, 0x4000 + 6 * index + start, 6, ref buff, ref msg) == false) return false;
                 byte[] ret = basic.INT2BYTE(buff);
                 txt += Encoding.ASCII.GetString(ret);
@@ -880,7 +877,7 @@ namespace 数据采集中心V5
                 Int64[] val = basic.BYTE2INT(data);
                 // Exactly 6 registers are sent, so txt must encode to at least 12 bytes, or
                 // BYTE2INT's result must be that long.
-                if (Write2V(m_zhan, 0x4000 + 6 * index + 1, val, 6, ref msg) == false) return false;
+                if (Write2V(m_zhan, 0x4000 + 6 * index, val, 6, ref msg) == false) return false;
                 return true;
             }
             else
@@ -922,10 +919,9 @@ namespace 数据采集中心V5
 
                     if (txt.IndexOf(end) != -1) break;
                 }
-                // The first character comes from the jg register and is skipped. The length
-                // argument counts from index 0, so the result keeps one character past the text.
-                // If no terminator was found, IndexOf is -1 and Substring throws.
-                txt = txt.Substring(1, txt.IndexOf(end));
+                // The first character comes from the jg register and is skipped. If no terminator
+                // was found, IndexOf is -1 and Substring throws.
+                txt = txt.Substring(1, txt.IndexOf(end) - 1);
                 return true;
             }
             else
@@ -1197,14 +1193,14 @@ namespace 数据采集中心V5
         }
 
         /// <summary>
-        /// Returns true when the coil is off and false when it is on or the read fails, so false
+        /// Returns true when the coil is on and false when it is off or the read fails, so false
         /// alone does not tell these apart.
         /// </summary>
         public bool ReadDO(byte zhan, int start, ref string msg)
         {
             bool[] ress = new bool[1];
             if (Read2DO(zhan, start, 1, ref ress, ref msg) == false) return false;
-            if (ress[0] == true) return false;
+            if (ress[0] == false) return false;
             return true;
         }
 
@@ -1244,10 +1240,9 @@ namespace 数据采集中心V5
         }
 
         /// <summary>
-        /// The result array is assigned to the local parameter only. Without ref, the caller's
-        /// array is never filled.
+        /// Reads discrete inputs with function 0x02 into a new array, as Read2DO reads coils.
         /// </summary>
-        public bool ReadDI(byte zhan, int start, int size, bool[] buff, ref string msg)
+        public bool ReadDI(byte zhan, int start, int size, ref bool[] buff, ref string msg)
         {
             if (size < 0) return false;
             if (start < 0) return false;
