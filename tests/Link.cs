@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
@@ -14,6 +15,11 @@ static class Link
         string msg = "";
         Assert.True(plant.Open("127.0.0.1:" + stub.Listen(0), ref msg), msg);
         return plant;
+    }
+
+    public static Plant.PVER Ver(string version)
+    {
+        return (Plant.PVER)Enum.Parse(typeof(Plant.PVER), version);
     }
 
     public static int FreePort()

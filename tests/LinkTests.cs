@@ -60,7 +60,7 @@ public class LinkTests
     [InlineData("VER4")]
     public void WriteSNThenInitGivesNameIdAndChannels(string version)
     {
-        var ver = (Plant.PVER)Enum.Parse(typeof(Plant.PVER), version);
+        Plant.PVER ver = Link.Ver(version);
         ComPlant plant = Link.Open(new LoggerStub(1), ver);
         var id = new DateTime(2026, 12, 13, 8, 30, 15);
         string msg = "";

@@ -16,11 +16,6 @@ public class PlantTests
         return plant;
     }
 
-    static Plant.PVER Ver(string version)
-    {
-        return (Plant.PVER)Enum.Parse(typeof(Plant.PVER), version);
-    }
-
     void Seed(int address, params int[] values)
     {
         for (int i = 0; i < values.Length; i++) stub.Holding[address + i] = (ushort)values[i];
@@ -48,7 +43,7 @@ public class PlantTests
     [InlineData("VER4")]
     public void SetTimeThenGetTimeGivesTheTimeBack(string version)
     {
-        ComPlant plant = Open(Ver(version));
+        ComPlant plant = Open(Link.Ver(version));
         var dt = new DateTime(2025, 11, 29, 23, 59, 48);
         Assert.True(plant.SetTime(dt, ref msg), msg);
         DateTime back = DateTime.MinValue;
