@@ -181,6 +181,7 @@ namespace 数据采集中心V5
 
         protected override void Dispose(bool disposing)
         {
+            if (port != null) port.Close();
             if (disposing && (components != null))
             {
                 components.Dispose();
