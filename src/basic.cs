@@ -387,13 +387,13 @@ using System.Drawing;
         #region 字元串轉位元組流
         /// <summary>
         /// Reads two hex characters per byte from the string's start; start and size are not used.
-        /// The array has one spare trailing zero byte, and an odd final character is ignored.
+        /// An odd final character is ignored.
         /// Non-hex text throws FormatException.
         /// </summary>
         public static byte[] StrToHex(string str, int start, int size)
         {
             byte[] result;
-            byte[] k = new byte[str.Length / 2 + 1];
+            byte[] k = new byte[str.Length / 2];
             for (int i = 0; i < str.Length / 2; i++)
             {
                 k[i] = Convert.ToByte(str.Substring(i * 2 + 1 - 1, 2), 16);
@@ -485,14 +485,14 @@ using System.Drawing;
             {
                 string t = str.Substring(i, 1);
                 // Keeps digits, '-' and '.' from anywhere in the string and joins them, so
-                // "a-1b2.5" parses as -12.5. Two dots or a stray minus make double.Parse throw,
-                // and the parse follows the current culture's decimal separator.
+                // "a-1b2.5" parses as -12.5. Two dots or a stray minus make double.Parse throw.
+                // The point is the decimal separator whatever the culture.
                 if ((ss[i] >= 48 && ss[i] <= 57) || ss[i] == 45 || ss[i] == 46) //是数字或小数点
                 {
                     tt += t;
                 }
             }
-            if(tt.Length>0)result = double.Parse(tt);
+            if(tt.Length>0)result = double.Parse(tt, System.Globalization.CultureInfo.InvariantCulture);
             return result;
         }
         #endregion

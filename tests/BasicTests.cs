@@ -1,6 +1,8 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -44,7 +46,7 @@ public class BasicTests
     public void HexTextGoesBothWays()
     {
         byte[] b = basic.StrToHex("01A0ff", 0, 0);
-        Assert.Equal(new byte[] { 0x01, 0xA0, 0xFF, 0 }, b);
+        Assert.Equal(new byte[] { 0x01, 0xA0, 0xFF }, b);
         Assert.Equal("01 A0 FF ", basic.Hex2Str(b, 0, 3));
         Assert.Equal("A0 FF ", basic.Hex2Str(b, 1, 2));
     }
@@ -54,6 +56,16 @@ public class BasicTests
     {
         Assert.Equal(-12.5, basic.GetStringNum("a-1b2.5"));
         Assert.Equal(0, basic.GetStringNum("温度"));
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(12.5, basic.GetStringNum("12.5"));
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
     }
 
     static string[] ReadBack(string file)

@@ -27,6 +27,7 @@ public class LinkTests
     {
         string[] ports = (Environment.GetEnvironmentVariable("NULLMODEM") ?? "").Split(' ');
         Assert.True(ports.Length == 2, "run under stubs/nullmodem/nullmodem.sh");
+        Control.CheckForIllegalCrossThreadCalls = true;
         var form = new frm发生器();
         form.Show();
         Field<ComboBox>(form, "comboBox1").Text = ports[0];

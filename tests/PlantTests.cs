@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 using 数据采集中心V5;
@@ -87,9 +88,10 @@ public class PlantTests
         Assert.Equal(3600, plant.m_savestep);
 
         long[] record = Record(new DateTime(2026, 12, 13, 11, 0, 0), 900, 65526);
-        Assert.True(plant.WriteFile(1, 0, 4, 4, ref record, ref msg), msg);
+        // record 9000 is at register 36000: page 1, offset 3232
+        Assert.True(plant.WriteFile(1, 1, 3232, 4, ref record, ref msg), msg);
         var ret = new string[4];
-        Assert.True(plant.GetHistory(1, ret, ref msg), msg);
+        Assert.True(plant.GetHistory(9000, ret, ref msg), msg);
         Assert.Equal(new[] { "2026-12-13 11:00:00", "0/0", "东风", "-1.0" }, ret);
 
         plant = Open(Plant.PVER.VER4, "空气温度");
@@ -102,6 +104,11 @@ public class PlantTests
         Assert.Equal(new DateTime(2026, 12, 13, 12, 0, 0), DateTime.Parse(ret[0]));
         Assert.Equal("0.439453/116.3", ret[1]);
         Assert.Equal("23.5", ret[2]);
+
+        plant.ClosePlant();
+        Task<bool> read = Task.Run(() => plant.GetHistory(0, ret, ref msg));
+        Assert.True(read.Wait(5000));
+        Assert.False(read.Result);
     }
 
     static bool Answering(DialogResult answer, Func<bool> job)
@@ -113,7 +120,9 @@ public class PlantTests
             timer.Stop();
         };
         timer.Start();
-        return job();
+        bool done = job();
+        timer.Stop();
+        return done;
     }
 
     [Fact]
@@ -143,6 +152,7 @@ public class PlantTests
         Assert.True(plant.SetPhone(1, "013800138000", ref msg), msg);
         Assert.True(plant.GetPhone(1, ref phone, ref msg), msg);
         Assert.Equal("013800138000", phone);
+        Assert.False(plant.SetPhone(1, "1380013800", ref msg));
 
         long jg = 0;
         string text = "";
@@ -174,10 +184,10 @@ public class PlantTests
         Assert.True(plant.Read2DO(1, 0, 8, ref bits, ref msg), msg);
         Assert.Equal(new[] { false, false, false, false, false, true, false, false }, bits);
 
-        Assert.True(plant.Write2DO(1, 16, 10, new[] { true, false }, ref msg), msg);
-        Assert.True(plant.Read2DO(1, 16, 8, ref bits, ref msg), msg);
-        Assert.All(bits, Assert.True);
-        Assert.False(stub.Coils[24] || stub.Coils[25]);
+        var coils = new[] { true, false, true, true, false, false, false, false, false, true };
+        Assert.True(plant.Write2DO(1, 16, 10, coils, ref msg), msg);
+        Assert.True(plant.Read2DO(1, 16, 10, ref bits, ref msg), msg);
+        Assert.Equal(coils, bits);
 
         stub.Inputs[3] = true;
         Assert.True(plant.ReadDI(1, 0, 4, ref bits, ref msg), msg);
@@ -193,5 +203,8 @@ public class PlantTests
         regs = new long[1];
         Assert.True(plant.Read2V(1, 0x100, 1, ref regs, ref msg), msg);
         Assert.Equal(0xFFFB, regs[0]);
+
+        Assert.True(Answering(DialogResult.No, () => plant.Write2V(1, 0x200, new long[] { 7, -5 }, 2, ref msg)), msg);
+        Assert.Equal(new ushort[] { 7, 0xFFFB }, new[] { stub.Holding[0x200], stub.Holding[0x201] });
     }
 }

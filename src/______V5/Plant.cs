@@ -678,9 +678,8 @@ namespace 数据采集中心V5
                     return true;
                 }
             }
-            // True is returned even when both the header parse and the first-record fallback fail,
-            // leaving m_startTime unchanged.
-            return true;
+            // Neither the header nor the first record gave a start time.
+            return false;
         }
 
         /// <summary>
@@ -696,11 +695,10 @@ namespace 数据采集中心V5
                 buf = new Int64[50 + 1];
 
                 // Each file page holds 32K registers. For example, with 4 channels (6 registers
-                // per record) record 6000 is at register 36000, which is page 1. The full index is
-                // still sent, and ReadFile keeps only its low 16 bits.
+                // per record) record 6000 is at register 36000, which is page 1, offset 3232.
                 page = (int)((index * (m_DataLen + 2)) / (32 * 1024));
 
-                if (ReadFile(m_zhan, page, index * (m_DataLen + 2), (m_DataLen + 2), ref buf, ref msg) == false)
+                if (ReadFile(m_zhan, page, index * (m_DataLen + 2) % (32 * 1024), (m_DataLen + 2), ref buf, ref msg) == false)
                 {
                     return false;
                 }
@@ -735,10 +733,11 @@ namespace 数据采集中心V5
             {
                 buf = new Int64[50 + 1];
                 page = (int)((index * (m_DataLen + 6)) / (32 * 1024));
-                // VER4 retries every 300 ms with no limit, so a logger that never answers blocks
-                // this call forever.
-                while (ReadFile(m_zhan, page, index * (m_DataLen + 6), (m_DataLen + 6), ref buf, ref msg) == false)
+                // VER4 retries every 300 ms, three times at most.
+                int retry = 0;
+                while (ReadFile(m_zhan, page, index * (m_DataLen + 6) % (32 * 1024), (m_DataLen + 6), ref buf, ref msg) == false)
                 {
+                    if (++retry > 3) return false;
                     Thread.Sleep(300);
                 }
                 Int64 id;
@@ -875,8 +874,8 @@ namespace 数据采集中心V5
             {
                 byte[] data = Encoding.ASCII.GetBytes(txt);
                 Int64[] val = basic.BYTE2INT(data);
-                // Exactly 6 registers are sent, so txt must encode to at least 12 bytes, or
-                // BYTE2INT's result must be that long.
+                // Exactly 6 registers are sent, so txt must encode to at least 11 bytes; with
+                // fewer, BYTE2INT gives too few registers and Write2V returns false.
                 if (Write2V(m_zhan, 0x4000 + 6 * index, val, 6, ref msg) == false) return false;
                 return true;
             }
@@ -1222,11 +1221,9 @@ namespace 数据采集中心V5
             int num = Convert.ToInt32(basic.CRC16(w, 0, 6));
             w[6] = (byte)(num % 0x100);
             w[7] = (byte)(num / 0x100);
-            // The reply length is taken as size/9+6. For example, size 8 gives 6, which matches
-            // the 1 data byte plus 5 framing bytes; larger counts may not match the real byte
-            // count.
-            byte[] buf = new Byte[size / 9 + 6 + 1];
-            if (SendData(w, size / 9 + 6, ref buf, ref msg) == false) return false;
+            // The reply is (size+7)/8 data bytes plus 5 framing bytes. For example, size 8 gives 6.
+            byte[] buf = new Byte[(size + 7) / 8 + 5 + 1];
+            if (SendData(w, (size + 7) / 8 + 5, ref buf, ref msg) == false) return false;
 
             buff = new bool[size];
             for (int i = 0; i < size; i++)
@@ -1256,8 +1253,8 @@ namespace 数据采集中心V5
             int num = Convert.ToInt32(basic.CRC16(w, 0, 6));
             w[6] = (byte)(num % 0x100);
             w[7] = (byte)(num / 0x100);
-            byte[] buf = new Byte[size / 9 + 6 + 1];
-            if (SendData(w, size / 9 + 6, ref buf, ref msg) == false) return false;
+            byte[] buf = new Byte[(size + 7) / 8 + 5 + 1];
+            if (SendData(w, (size + 7) / 8 + 5, ref buf, ref msg) == false) return false;
 
             buff = new Boolean[size + 1];
             // The loop runs to size inclusive, one bit past the requested count.
@@ -1412,14 +1409,11 @@ namespace 数据采集中心V5
             w[4] = (byte)(size / 0x100);
             w[5] = (byte)(size % 0x100);
             w[6] = (byte)((size - 1) / 8 + 1);
-            // Each data byte is set to 0xFF or 0 from buff[i], one flag per byte rather than per
-            // bit, so buff needs at least one entry per data byte.
-            for (int i = 0; i < w[6]; i++)
+            // One bit per coil, least significant bit first, so buff needs size entries.
+            for (int i = 0; i < size; i++)
             {
                 if (buff[i])
-                    w[7 + i] = 0xff;
-                else
-                    w[7 + i] = 0;
+                    w[7 + i / 8] |= (byte)(1 << (i % 8));
             }
             int num = Convert.ToInt32(basic.CRC16(w, 0, w.Length - 2));
             w[w.Length - 2] = (byte)(num % 0x100);
@@ -1436,9 +1430,7 @@ namespace 数据采集中心V5
         public bool Write2V(byte zhan, int index, Int64[] buff, int size, ref string msg)
         {
             Boolean ret = false;
-            // The check allows size to be one more than buff.Length, in which case buff[k + i]
-            // runs past the end and throws.
-            if (size > buff.Length + 1) return ret;
+            if (size > buff.Length) return ret;
             int k = 0;
             do
             {
@@ -1449,9 +1441,7 @@ namespace 数据采集中心V5
                     ss = (byte)(size - k);
 
                 // The frame is 7 header bytes, 2*ss data bytes and 2 CRC bytes, which is ss*2+9.
-                // The extra slot means the CRC lands one byte later and covers one trailing zero
-                // byte.
-                byte[] w = new byte[ss * 2 + 9 + 1];
+                byte[] w = new byte[ss * 2 + 9];
                 w[0] = zhan;
                 w[1] = 0x10;
                 w[2] = (byte)((index + k) / 0x100);

@@ -102,22 +102,26 @@ namespace 数据采集中心V5
                 // answered.
                 if (basic.CRC16(buf, 0, len)==0)
                 {
-                    
+                    // The grid belongs to the window's thread, so the scan and the reply run there.
+                    try
+                    {
+                    Invoke((MethodInvoker)delegate
+                    {
                     // The last grid row is left out of the scan.
                     for (int i1 = 0; i1 < dataGridView1.Rows.Count - 1; i1++)
                     {
 
                         try
                         {
-                            if (dataGridView1.Rows[i1].Cells["站号"].Value.ToString()!=buf[0].ToString()) continue;
+                            if (Convert.ToString(dataGridView1.Rows[i1].Cells["站号"].Value)!=buf[0].ToString()) continue;
                             if (buf[1] != 3) continue;
                             // Register address is big-endian: bytes 1,2 give 258. It must match
                             // the cell text exactly.
                             i = buf[2];
                             i = i * 256;
                             i += buf[3];
-                            if (dataGridView1.Rows[i1].Cells["地址"].Value.ToString() != i.ToString()) continue;
-                            if (dataGridView1.Rows[i1].Cells["启用"].Value.ToString() != "True") continue;
+                            if (Convert.ToString(dataGridView1.Rows[i1].Cells["地址"].Value) != i.ToString()) continue;
+                            if (Convert.ToString(dataGridView1.Rows[i1].Cells["启用"].Value) != "True") continue;
                             dataGridView1.Rows[i1].DefaultCellStyle.BackColor = Color.Green;
                             dataGridView1.Refresh();
                             buf[0] = buf[0];
@@ -145,11 +149,18 @@ namespace 数据采集中心V5
                         }
                         catch
                         {
-                            // An empty cell or unparsable data stops the scan, and no reply is
-                            // sent.
+                            // Empty or unparsable data in the matching row stops the scan, and no
+                            // reply is sent.
                             break;
                             
                         }
+                    }
+                    });
+                    }
+                    catch (Exception ex)
+                    {
+                        // The window is gone, as when the port is closed: the thread ends.
+                        return;
                     }
                 }
                

@@ -154,6 +154,7 @@ public class LoggerStub
                         r.AddRange(new[] { q[2], q[3], q[4], q[5] });
                         break;
                     case 0x10:
+                        if (q.Length != 9 + q[6]) return null; // the CRC must follow the data
                         for (int i = 0; i < n; i++) Holding[a + i] = (ushort)(q[7 + i * 2] << 8 | q[8 + i * 2]);
                         r.AddRange(new[] { q[2], q[3], q[4], q[5] });
                         break;
