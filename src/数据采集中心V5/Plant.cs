@@ -308,7 +308,7 @@ namespace 数据采集中心V5
             if (m_ver == PVER.VER3)
             {
                 arr = new Int64[m_DataLen + 1 + 1];
-                if (size <= 0) size = Convert.ToInt32(m_DataLen + 1);
+                if (size <= 0) size = m_DataLen + 1;
                 // VER3 live values start at register 0x2A, and start is an offset from there.
                 start += 0x2A;
 
@@ -342,7 +342,7 @@ namespace 数据采集中心V5
                     }
                     // VER3 has no GPS registers, so the position comes from the saved setting,
                     // defaulting to "0/0".
-                    m_GPS = Interaction.GetSetting("数据采集中心V5", "Setting", "经纬度", "0/0");
+                    m_GPS = Interaction.GetSetting(my.appname, "Setting", "经纬度", "0/0");
                     m_lastADTime = DateTime.Now;
                     _isconn = true;
                     return _isconn;
@@ -353,7 +353,7 @@ namespace 数据采集中心V5
                 // The VER4 block at 0x28 has 6 leading registers, with position in 2..5, before
                 // the channel values. The size+6 read needs size to be at most m_DataLen+1.
                 arr = new Int64[m_DataLen + 7];
-                if (size <= 0) size = Convert.ToInt32(m_DataLen + 1);
+                if (size <= 0) size = m_DataLen + 1;
 
                 if (isSendcaiji)
                 {
@@ -841,7 +841,6 @@ namespace 数据采集中心V5
 
         public bool GetPhone(int index, ref string txt, ref string msg)
         {
-            int start = 0;
             Int64[] buff = new Int64[6];
             if (m_ver == PVER.VER3)
             {
@@ -851,7 +850,7 @@ namespace 数据采集中心V5
             else if (m_ver == PVER.VER4)
             {
                 // Each phone slot is 6 registers (12 ASCII bytes) starting at 0x4000.
-                if (Read2V(m_zhan, 0x4000 + 6 * index + start, 6, ref buff, ref msg) == false) return false;
+                if (Read2V(m_zhan, 0x4000 + 6 * index, 6, ref buff, ref msg) == false) return false;
                 byte[] ret = basic.INT2BYTE(buff);
                 txt += Encoding.ASCII.GetString(ret);
                 return true;
@@ -983,19 +982,19 @@ namespace 数据采集中心V5
             }
         }
 
-        public bool SetSaveStep(int n0, ref string msg)
+        public bool SetSaveStep(int step, ref string msg)
         {
             if (m_ver == PVER.VER3)
             {
                 // Integer division rounds down, so 7 s is stored as 1 and reads back as 5 s.
-                n0 /= 5;
-                _isconn = Write1V(m_zhan, 0x2003, n0, ref msg);
+                step /= 5;
+                _isconn = Write1V(m_zhan, 0x2003, step, ref msg);
                 return _isconn;
             }
             else if (m_ver == PVER.VER4)
             {
-                n0 /= 5;
-                _isconn = Write1V(m_zhan, 0x5001, n0, ref msg);
+                step /= 5;
+                _isconn = Write1V(m_zhan, 0x5001, step, ref msg);
                 return _isconn;
             }
             else
@@ -1105,7 +1104,7 @@ namespace 数据采集中心V5
             }
 
             string[] items = dd.Split('*');
-            int cur = 0, num = 10;
+            int cur = 0;
             string[] ssitem;
             for (int k = 0; k < items.Length; k++)
             {
@@ -1113,12 +1112,12 @@ namespace 数据采集中心V5
                 string[] itemSet = item.Split('\n');
                 for (int j = 0; j < itemSet.Length; j++)
                 {
-                    if (itemSet[j].IndexOf('\t'.ToString()) + 1 > 0)
+                    if (itemSet[j].IndexOf("\t") != -1)
                     {
                         ssitem = itemSet[j].Split('\t');
                     }
                     else
-                        if (itemSet[j].IndexOf(',') + 1 > 0)
+                        if (itemSet[j].IndexOf(',') != -1)
                         {
                             ssitem = itemSet[j].Split(',');
                         }
@@ -1275,7 +1274,6 @@ namespace 数据采集中心V5
         /// </summary>
         public bool Read2V(byte zhan, int index, int size, ref Int64[] buff, ref string msg)
         {
-            Boolean ret = false;
             byte[] w = new byte[8];
             int k = 0;
             do
@@ -1299,11 +1297,11 @@ namespace 数据采集中心V5
                 // The expected reply is address, function, byte count, 2*ss data bytes and a
                 // 2-byte CRC, which is ss*2+5 bytes; the same figure goes to SendData as the stop
                 // length.
-                byte[] buf = new Byte[ss * 2 + 5 - 1 + 1];
+                byte[] buf = new Byte[ss * 2 + 5];
 
                 if (SendData(w, ss * 2 + 5, ref buf, ref msg) == false)
                 {
-                    return ret;
+                    return false;
                 }
                 for (int i = 0; i < ss; i++)
                 {
@@ -1315,8 +1313,7 @@ namespace 数据采集中心V5
                 }
                 k += ss;
             } while (k < size);
-            ret = true;
-            return ret;
+            return true;
         }
 
         /// <summary>
@@ -1380,7 +1377,7 @@ namespace 数据采集中心V5
             if (index < 0) return false;
             // Folds negative values into two's complement 16-bit form before splitting into bytes,
             // e.g. -1 becomes 0xFFFF and 70000 becomes 4464; only the low 16 bits are ever sent.
-            val = (int)((val + 0x10000) % (0x10000));
+            val = (val + 0x10000) % 0x10000;
             byte[] w = new byte[8];
             w[0] = zhan;
             w[1] = 0x06;
@@ -1429,8 +1426,7 @@ namespace 数据采集中心V5
         /// </summary>
         public bool Write2V(byte zhan, int index, Int64[] buff, int size, ref string msg)
         {
-            Boolean ret = false;
-            if (size > buff.Length) return ret;
+            if (size > buff.Length) return false;
             int k = 0;
             do
             {
@@ -1451,15 +1447,14 @@ namespace 数据采集中心V5
                 w[6] = (byte)(ss * 2);
                 for (int i = 0; i < ss; i++)
                 {
-                    Int64 num;
-                    num = buff[k + i];
+                    Int64 num = buff[k + i];
                     // Negative values are sent in two's complement form, e.g. -5 is sent as
                     // 0xFFFB.
                     if (num < 0) num = 0x10000 + num;
                     w[7 + i * 2] = (byte)(num / 0x100);
                     w[8 + i * 2] = (byte)(num % 0x100);
                 }
-                Int64 num2 = (Int64)basic.CRC16(w, 0, w.Length - 2);
+                Int64 num2 = basic.CRC16(w, 0, w.Length - 2);
                 w[w.Length - 2] = (byte)(num2 % 0x100);
                 w[w.Length - 1] = (byte)(num2 / 0x100);
                 byte[] buf = new byte[9];
