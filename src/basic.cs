@@ -103,7 +103,7 @@ using System.Drawing;
             int cc;
             for (int j = 0; j <= 4; j++)
             {
-                bb = (double)bits[j];
+                bb = bits[j];
                 cc = (int)Math.Pow(2, bb);
                 str[j] = (byte)(d % cc);
                 d = d / cc;
@@ -126,7 +126,7 @@ using System.Drawing;
             int cc;
             for (int j = 0; j <= 4; j++)
             {
-                bb = (double)bits[j];
+                bb = bits[j];
                 cc = (int)Math.Pow(2, bb);
                 str[j] = (byte)(d % cc);
                 d = d / cc;
@@ -371,7 +371,6 @@ using System.Drawing;
         /// </summary>
         public static byte[] INT2BYTE(long[] intarr)
         {
-            byte[] result;
             byte[] bt = new byte[intarr.Length * 2];
             for (int i = 0; i < intarr.Length; i++)
             {
@@ -379,8 +378,7 @@ using System.Drawing;
                 bt[i * 2 + 1] = (byte)(intarr[i] / 256);
             }
 
-            result = bt;
-            return result;
+            return bt;
         }
         #endregion
 
@@ -392,14 +390,12 @@ using System.Drawing;
         /// </summary>
         public static byte[] StrToHex(string str, int start, int size)
         {
-            byte[] result;
             byte[] k = new byte[str.Length / 2];
             for (int i = 0; i < str.Length / 2; i++)
             {
-                k[i] = Convert.ToByte(str.Substring(i * 2 + 1 - 1, 2), 16);
+                k[i] = Convert.ToByte(str.Substring(i * 2, 2), 16);
             }
-            result = k;
-            return result;
+            return k;
         }
         #endregion
 
