@@ -105,57 +105,55 @@ namespace 数据采集中心V5
                     // The grid belongs to the window's thread, so the scan and the reply run there.
                     try
                     {
-                    Invoke((MethodInvoker)delegate
-                    {
-                    // The last grid row is left out of the scan.
-                    for (int i1 = 0; i1 < dataGridView1.Rows.Count - 1; i1++)
-                    {
+                        Invoke((MethodInvoker)delegate
+                        {
+                            // The last grid row is left out of the scan.
+                            for (int i1 = 0; i1 < dataGridView1.Rows.Count - 1; i1++)
+                            {
 
-                        try
-                        {
-                            if (Convert.ToString(dataGridView1.Rows[i1].Cells["站号"].Value)!=buf[0].ToString()) continue;
-                            if (buf[1] != 3) continue;
-                            // Register address is big-endian: bytes 1,2 give 258. It must match
-                            // the cell text exactly.
-                            i = buf[2];
-                            i = i * 256;
-                            i += buf[3];
-                            if (Convert.ToString(dataGridView1.Rows[i1].Cells["地址"].Value) != i.ToString()) continue;
-                            if (Convert.ToString(dataGridView1.Rows[i1].Cells["启用"].Value) != "True") continue;
-                            dataGridView1.Rows[i1].DefaultCellStyle.BackColor = Color.Green;
-                            dataGridView1.Refresh();
-                            buf[0] = buf[0];
-                            buf[1] = buf[1];
-                            buf[2] = 2;
-                            // Data is scaled by 10 and truncated: 12.3 gives 123 (0x00,0x7B).
-                            // Negative values use two's complement: -5 gives 65486 (0xFF,0xCE).
-                            i = (int)(float.Parse(dataGridView1.Rows[i1].Cells["数据"].Value.ToString()) * 100);
-                            i = i / 10;
-                            if (i < 0) i += 65536;
-                            buf[3] = (byte)(i / 256);
-                            buf[4] = (byte)(i);
-                            i = (int)basic.CRC16(buf, 0, 5);
-                            buf[6] = (byte)(i / 256);
-                            // Checksum low byte goes before the high byte.
-                            buf[5] = (byte)(i);
-                            Thread.Sleep(100);
-                            port.Write(buf, 0, 7);
-                            dataGridView1.Rows[i1].DefaultCellStyle.BackColor = Color.White;
-                            dataGridView1.Refresh();
-                            break;
+                                try
+                                {
+                                    if (Convert.ToString(dataGridView1.Rows[i1].Cells["站号"].Value)!=buf[0].ToString()) continue;
+                                    if (buf[1] != 3) continue;
+                                    // Register address is big-endian: bytes 1,2 give 258. It must match
+                                    // the cell text exactly.
+                                    i = buf[2];
+                                    i = i * 256;
+                                    i += buf[3];
+                                    if (Convert.ToString(dataGridView1.Rows[i1].Cells["地址"].Value) != i.ToString()) continue;
+                                    if (Convert.ToString(dataGridView1.Rows[i1].Cells["启用"].Value) != "True") continue;
+                                    dataGridView1.Rows[i1].DefaultCellStyle.BackColor = Color.Green;
+                                    dataGridView1.Refresh();
+                                    buf[2] = 2;
+                                    // Data is scaled by 10 and truncated: 12.3 gives 123 (0x00,0x7B).
+                                    // Negative values use two's complement: -5 gives 65486 (0xFF,0xCE).
+                                    i = (int)(float.Parse(dataGridView1.Rows[i1].Cells["数据"].Value.ToString()) * 100);
+                                    i = i / 10;
+                                    if (i < 0) i += 65536;
+                                    buf[3] = (byte)(i / 256);
+                                    buf[4] = (byte)(i);
+                                    i = (int)basic.CRC16(buf, 0, 5);
+                                    buf[6] = (byte)(i / 256);
+                                    // Checksum low byte goes before the high byte.
+                                    buf[5] = (byte)(i);
+                                    Thread.Sleep(100);
+                                    port.Write(buf, 0, 7);
+                                    dataGridView1.Rows[i1].DefaultCellStyle.BackColor = Color.White;
+                                    dataGridView1.Refresh();
+                                    break;
                             
                            
                            
-                        }
-                        catch
-                        {
-                            // Empty or unparsable data in the matching row stops the scan, and no
-                            // reply is sent.
-                            break;
+                                }
+                                catch
+                                {
+                                    // Empty or unparsable data in the matching row stops the scan, and no
+                                    // reply is sent.
+                                    break;
                             
-                        }
-                    }
-                    });
+                                }
+                            }
+                        });
                     }
                     catch (Exception ex)
                     {
@@ -171,7 +169,7 @@ namespace 数据采集中心V5
 
         private void frm发生器_Load(object sender, EventArgs e)
         {
-            string[] strPortList1 = System.IO.Ports.SerialPort.GetPortNames();
+            string[] strPortList1 = SerialPort.GetPortNames();
 
             //显示出来 
             comboBox1.Items.Clear();
